@@ -1,0 +1,52 @@
+namespace BriteDor.Core.Drive;
+
+/// <summary>
+/// Typenschlüssel, Familien und Layout-Zuordnung der Antriebsmodelle.
+/// </summary>
+public static class DriveModelInfo
+{
+    /// <summary>
+    /// Serien-/Modell-Familie aus dem Typenschlüssel; leerer String für <c>0</c> und unbekannte Typen.
+    /// </summary>
+    public static string Series(int driveType) => driveType switch
+    {
+        0 => "",
+        1 => "ES580",
+        2 => "ES850",
+        3 => "ES350",
+        4 => "ES580L",
+        5 => "ES850L",
+        6 => "ES350L",
+        7 => "ES850S",
+        20 => "ES560",
+        21 => "ES560L",
+        28 => "ES355",
+        30 => "ES355L",
+        34 => "ES710",
+        _ => "",
+    };
+
+    /// <summary>
+    /// Referenz-Layout aus dem Präfix des Modell-Strings, typisch
+    /// <c>ES350…</c>, <c>ES580L…</c>, <c>ES850L…</c>, sonst ohne Zuordnung.
+    /// </summary>
+    public static DriveSeries? LayoutForSeries(string? series)
+    {
+        if (string.IsNullOrWhiteSpace(series))
+            return null;
+        // Trimming and upper-casing make the prefix match ignore surrounding spaces and letter
+        // case, so " es580l " still maps to ES580_850.
+        var u = series.Trim().ToUpperInvariant();
+        if (u.StartsWith("ES350")) return DriveSeries.ES350;
+        if (u.StartsWith("ES355")) return DriveSeries.ES355;
+        if (u.StartsWith("ES560")) return DriveSeries.ES560;
+        // A prefix match also covers suffixed variants such as ES580L, ES850L and ES850S, so both
+        // families share one layout.
+        if (u.StartsWith("ES580") || u.StartsWith("ES850"))
+            return DriveSeries.ES580_850;
+        if (u.StartsWith("ES610") || u.StartsWith("ES710"))
+            return DriveSeries.ES610_710;
+        // Any other model text has no reference layout; callers must handle null.
+        return null;
+    }
+}
