@@ -22,3 +22,6 @@ public sealed record AppRecommendation(
     string RecommendedValue,
     string Reason
 );
+
+/// <summary>Тип механизма, под который подобран профиль.</summary>
+public enum ApplicationKind { Pump, Fan, Conveyor, HoistCrane, Compressor }

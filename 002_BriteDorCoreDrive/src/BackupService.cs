@@ -35,7 +35,7 @@ public sealed class DriveBackup
     }
 
     /// <summary>Все записанные пары (адрес, raw) из бэкапа.</summary>
-    public IEnumerable<(ushort Addr, ushort Raw)> Entries()
+    public IEnumerable<(ushort Address, ushort Raw)> Entries()
         => Values.Select(kv => (ParseAddr(kv.Key), kv.Value));
 
     /// <summary>Эталонные пары, отличающиеся от текущего значения привода.</summary>

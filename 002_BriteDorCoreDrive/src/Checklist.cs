@@ -4,9 +4,9 @@ namespace BriteDor.Core.Drive;
 public enum ChecklistState
 {
     /// <summary>
-    /// Pending is first, so a new ChecklistEntry defaults to it.
+    /// NotChecked is first, so a new ChecklistEntry defaults to it.
     /// </summary>
-    Pending,
+    NotChecked,
     Passed,
     Failed,
     Unverified

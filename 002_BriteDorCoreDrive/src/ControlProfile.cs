@@ -78,3 +78,6 @@ public sealed class ControlProfile
     public ushort EStopEngage { get; set; } = 0;
     public int MaxRpm { get; set; } = 1500;
 }
+
+/// <summary>Кодировка уставки: Q15 (100 % = 0x7FFF), фикс-точка 8.8, десятые доли процента или целые проценты.</summary>
+public enum SetpointScaleMode { PercentQ15, FixedQ8_8, Tenths, Percent }

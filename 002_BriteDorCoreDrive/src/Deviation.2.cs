@@ -2,13 +2,6 @@ using BriteDor.Core.Registers;
 
 namespace BriteDor.Core.Drive;
 
-/// <summary>Отклонение параметра: заводское значение vs текущее.</summary>
-public readonly record struct Deviation(ParameterInfo Param, ushort FactoryRaw, ushort CurrentRaw)
-{
-    public double FactoryValue => Param.ToDisplay(FactoryRaw);
-    public double CurrentValue => Param.ToDisplay(CurrentRaw);
-}
-
 /// <summary>Сборка отчёта об отклонениях от заводских значений.</summary>
 public static class DeviationReport
 {

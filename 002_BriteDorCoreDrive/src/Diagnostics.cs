@@ -13,5 +13,8 @@ public sealed record MonitorReading(MonitorVariable Variable, int Raw, double Va
 }
 
 /// <summary>One step of a diagnostic checklist.</summary>
-public sealed record DiagStep(string Id, string Section, string Title, string Instruction,
-    string Expected, string FailHint);
+public sealed record DiagStep(string Id, string Section, string Title, string Method,
+    string Expect, string OnFail);
+
+/// <summary>Состояние шага прозвонки; Pending — ещё не выполнен.</summary>
+public enum DiagState { Pending, Ok, Fail, Skipped }

@@ -50,3 +50,6 @@ public static class DriveModelInfo
         return null;
     }
 }
+
+/// <summary>Референс-раскладки клемм по семействам моделей.</summary>
+public enum DriveSeries { ES350, ES355, ES560, ES580_850, ES610_710 }

@@ -15,14 +15,3 @@ public sealed record SelectionRequest(
     double CosPhi = 0.8,
     double Efficiency = 0.9);
 
-/// <summary>
-/// Record equality compares Options and Warnings by reference, not by content.
-/// </summary>
-public sealed record SelectionResult(
-    DriveModel Drive,
-    double MotorA,
-    double RequiredA,
-    double MarginPercent,
-    bool SteppedUpForTorque,
-    System.Collections.Generic.IReadOnlyList<string> Options,
-    System.Collections.Generic.IReadOnlyList<string> Warnings);

@@ -1,16 +1,5 @@
 namespace BriteDor.Core.Drive;
 
-/// <summary>Исходные данные для подбора преобразователя (встроенный инструмент «Подбор преобразователя»).</summary>
-public sealed record SelectionRequest(
-    double MotorKw,
-    double MotorCurrentA,
-    double MainsVoltageV,
-    double CosPhi,
-    double Efficiency,
-    int RequiredTorquePercent,
-    double CableLengthM,
-    bool FrequentBraking);
-
 /// <summary>Результат подбора: выбранная модель и расчётные поправки.</summary>
 public sealed record SelectionResult(
     DriveModel? SelectedModel,

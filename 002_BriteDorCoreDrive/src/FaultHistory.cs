@@ -66,3 +66,9 @@ public sealed class FaultHistory
         return rows;
     }
 }
+
+/// <summary>Одно возникновение аварии (фронт 0→1).</summary>
+public sealed record FaultEvent(DateTime TimestampUtc, int Code, string Name);
+
+/// <summary>Строка Парето: код, число случаев, доля и накопленная доля (%), последний случай.</summary>
+public sealed record FaultParetoRow(int Code, string Name, int Count, double Percent, double CumulativePercent, DateTime Last);

@@ -19,3 +19,6 @@ public sealed class ProposalInput
     /// <summary>Расчёт экономии на одной/нескольких строках (если есть данные).</summary>
     public string EnergySummary = "";
 }
+
+/// <summary>Строка КП: позиция, количество и цена за штуку.</summary>
+public sealed record ProposalItem(string Name, int Quantity, double PriceRub);

@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace BriteDor.Core.Drive
 {
+    /// <summary>Симптом и его возможные причины.</summary>
+    public sealed record Symptom(string Title, IReadOnlyList<string> Causes);
+
     /// <summary>Симптом → частые отказы и возможные причины.</summary>
     public static class SymptomGuide
     {

@@ -14,3 +14,6 @@ public sealed record WriteResult(
     ushort? ReadBack,
     WriteStatus Status,
     string? Error = null);
+
+/// <summary>Итог записи одного регистра.</summary>
+public enum WriteStatus { Written, Mismatch, Error, RolledBack }

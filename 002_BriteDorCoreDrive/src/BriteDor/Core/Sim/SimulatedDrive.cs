@@ -43,7 +43,7 @@ public sealed class SimulatedDrive : ISerialTransport
         _map = map;
         // Copied so register writes and later changes to the caller's dictionary do not affect
         // each other.
-        _defaults = factoryDefaults is null ? new() : new(factoryDefaults);
+        _defaults = factoryDefaults is null ? new() : factoryDefaults.ToDictionary(kv => kv.Key, kv => kv.Value);
         foreach (var kv in _defaults) _regs[kv.Key] = kv.Value;
     }
 

@@ -1,0 +1,3 @@
+// Пространства имён, которые подключают файлы ядра (using): типы в них не вынесены.
+namespace BriteDor.Core.Registers { }
+namespace BriteDor.Core.Registry { }
