@@ -52,8 +52,9 @@ public sealed partial class MainForm : Form
         Controls.Add(_strip);
         Controls.Add(_header);
 
-        Splash.Status("Вкладки");
-        foreach (var kind in new[] { Icons.Kind.Connect, Icons.Kind.Disconnect, Icons.Kind.Refresh, Icons.Kind.Save, Icons.Kind.Open })
+        Splash.Status("Вкладки привода");
+        BuildDriveTabs();
+        foreach (var kind in new[] { Icons.Kind.Disconnect, Icons.Kind.Refresh, Icons.Kind.Save, Icons.Kind.Open })
             _header.SetToolEnabled(kind, false);
         _header.ToolClicked += OnTool;
         _header.AboutClicked += () => MessageBox.Show(this,
@@ -67,6 +68,17 @@ public sealed partial class MainForm : Form
         Theme.Apply(this);
     }
 
+    /// <summary>
+    /// Работа в фоне, итог — в потоке окна. Без await: под Mono контекст синхронизации WinForms
+    /// привязан к потоку первой созданной формы (заставки), и продолжения туда не доходят.
+    /// </summary>
+    private void RunInBackground<T>(Func<T> work, Action<T> done, Action<Exception> failed) =>
+        Task.Run(work).ContinueWith(t => BeginInvoke(new Action(() =>
+        {
+            if (t.IsFaulted) failed(t.Exception!.GetBaseException());
+            else done(t.Result);
+        })));
+
     private TabPage Page(string title) => _tabs.TabPages.Cast<TabPage>().First(p => p.Text == title);
 
     private void OnTool(Icons.Kind kind)
@@ -76,6 +88,12 @@ public sealed partial class MainForm : Form
             case Icons.Kind.Theme:
                 Theme.Toggle();
                 Theme.Apply(this);
+                break;
+            case Icons.Kind.Connect:
+                Connect();
+                break;
+            case Icons.Kind.Disconnect:
+                Disconnect();
                 break;
             case Icons.Kind.Lock:
                 SetMode(!_simple);
