@@ -60,11 +60,9 @@ public sealed partial class MainForm
             Ui.Row(Ui.Label("Адреса приводов на линии (для порта):"), _overviewAddrs, Ui.Button("Сделать активным", MakeActive)),
             _overview);
 
-        var split = new SplitContainer { Orientation = Orientation.Horizontal, SplitterDistance = 330 };
-        split.Panel1.Controls.Add(_monitor);
-        split.Panel2.Controls.Add(_words);
         Ui.Stack(Page("Мониторинг"), Ui.Row(Ui.Button("Экспорт в CSV…", ExportMonitoring),
-            Ui.Label("Блок 01.xx активного привода; ниже — слова состояния 6.00–6.07", muted: true)), split);
+            Ui.Label("Блок 01.xx активного привода; ниже — слова состояния 6.00–6.07", muted: true)),
+            Ui.Split(_monitor, _words, true, 220));
 
         var jog = Ui.Button("Толчок (удерживать)", () => { });
         jog.MouseDown += (_, _) => Command(s => s.Jog(true));
@@ -114,6 +112,7 @@ public sealed partial class MainForm
                 "Состояние: " + string.Join(", ", info.Status.ActiveLabels()),
                 $"Автобэкап: {info.Backup.FileName} ({info.Backup.ParamCount} параметров), всего в папке: {info.BackupCount}");
             SetStatus($"Связь: {transport.PortName}, адрес {session.Address}");
+            ShowHistory();
             _poll.Start();
         }, ex =>
         {

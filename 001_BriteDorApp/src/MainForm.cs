@@ -54,8 +54,10 @@ public sealed partial class MainForm : Form
 
         Splash.Status("Вкладки привода");
         BuildDriveTabs();
-        foreach (var kind in new[] { Icons.Kind.Disconnect, Icons.Kind.Refresh, Icons.Kind.Save, Icons.Kind.Open })
-            _header.SetToolEnabled(kind, false);
+        Splash.Status("Параметры и обслуживание");
+        BuildParamTabs();
+        BuildServiceTab();
+        _header.SetToolEnabled(Icons.Kind.Disconnect, false);
         _header.ToolClicked += OnTool;
         _header.AboutClicked += () => MessageBox.Show(this,
             $"NORTAVEL VCT {Program.AppVersion}\nНаладка и обслуживание преобразователей частоты по Modbus RTU.",
@@ -95,11 +97,32 @@ public sealed partial class MainForm : Form
             case Icons.Kind.Disconnect:
                 Disconnect();
                 break;
+            case Icons.Kind.Refresh:
+                RefreshTab();
+                break;
+            case Icons.Kind.Save:
+                SaveProject();
+                break;
+            case Icons.Kind.Open:
+                OpenProject();
+                break;
             case Icons.Kind.Lock:
                 SetMode(!_simple);
                 _settings.SimpleMode = _simple;
                 _settings.Save();
                 break;
+        }
+    }
+
+    /// <summary>«Обновить»: перечитать данные привода на текущей вкладке.</summary>
+    private void RefreshTab()
+    {
+        switch (_tabs.SelectedTab?.Text)
+        {
+            case "Параметры": ReadParams(); break;
+            case "Обслуживание": ShowHistory(); break;
+            case "Проект": ProjectFromDrive(); break;
+            default: Poll(); break;
         }
     }
 

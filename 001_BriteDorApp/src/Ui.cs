@@ -66,6 +66,27 @@ internal static class Ui
         n.Text = v.ToString();
     }
 
+    /// <summary>
+    /// Две панели с разделителем; вторая держит <paramref name="secondSize"/> пикселей (до первого
+    /// размера контейнера положение разделителя задать нельзя — оно ставится при первой раскладке).
+    /// </summary>
+    public static SplitContainer Split(Control first, Control second, bool vertical, int secondSize)
+    {
+        var split = new SplitContainer { Orientation = vertical ? Orientation.Horizontal : Orientation.Vertical, FixedPanel = FixedPanel.Panel2 };
+        first.Dock = second.Dock = DockStyle.Fill;
+        split.Panel1.Controls.Add(first);
+        split.Panel2.Controls.Add(second);
+        bool placed = false;
+        split.SizeChanged += (_, _) =>
+        {
+            int total = vertical ? split.Height : split.Width;
+            if (placed || total <= secondSize + 50) return;
+            placed = true;
+            split.SplitterDistance = total - secondSize;
+        };
+        return split;
+    }
+
     /// <summary>Контролы сверху вниз: все, кроме последнего, — по высоте, последний занимает остаток.</summary>
     public static void Stack(Control parent, params Control[] items)
     {

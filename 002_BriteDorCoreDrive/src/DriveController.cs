@@ -37,6 +37,13 @@ public sealed class DriveController : IParamIo
     /// <summary>Заводское значение параметра: функция 0x42, подфункция 1.</summary>
     public ushort ReadDefaultRaw(ushort address) => _master.ReadFactory(1, address);
 
+    /// <summary>Минимум и максимум параметра (0x42, подфункции 2 и 3); null — привод границ не сообщает.</summary>
+    public (ushort? Min, ushort? Max) ReadLimitsRaw(ushort address)
+    {
+        try { return (_master.ReadFactory(2, address), _master.ReadFactory(3, address)); }
+        catch (ModbusException) { return (null, null); }
+    }
+
     public IReadOnlyList<(ParameterInfo Param, ushort Raw)> ReadGroupBlock(int group)
     {
         var ps = Registers.All.Where(p => p.Group == group).ToList();

@@ -22,6 +22,8 @@ public sealed class RegisterMap
 
     public ParameterInfo? ByAddress(ushort address) => _byAddress.TryGetValue(address, out var p) ? p : null;
 
+    public ParameterInfo? ByCode(string code) => All.FirstOrDefault(p => p.Code == code);
+
     public static RegisterMap LoadDefault()
     {
         var list = new List<ParameterInfo>();
