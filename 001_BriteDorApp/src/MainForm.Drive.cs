@@ -12,7 +12,7 @@ public sealed partial class MainForm
 
     /// <summary>Снимок одного опроса; обзор и слова состояния — только когда открыты их вкладки.</summary>
     private sealed record PollResult(DriveStatus Status, IReadOnlyList<MonitorReading> Readings,
-        IReadOnlyList<string[]>? Overview, IReadOnlyList<(string Code, ushort Raw)>? Words);
+        IReadOnlyList<string[]>? Overview, IReadOnlyList<(string Code, ushort Raw)>? Words, FaultEvent? Fault);
 
     private readonly FrameLog _frames = new();
     private readonly System.Windows.Forms.Timer _poll = new() { Interval = 500 };
@@ -177,8 +177,13 @@ public sealed partial class MainForm
         if (s == null || _polling) return;
         _polling = true;
         var tab = _tabs.SelectedTab?.Text;
-        RunInBackground(() => new PollResult(s.ReadStatus(s.Address), s.ReadMonitoring(s.Address),
-            tab == "Обзор" ? Overview(s) : null, tab == "Мониторинг" ? s.ReadStatusWords() : null), r =>
+        RunInBackground(() =>
+        {
+            var status = s.ReadStatus(s.Address);
+            var fault = _faultLog.Observe(status.Fault, () => s.Master.ReadHoldingOne(s.Profile.FaultCodeRegister));
+            return new PollResult(status, s.ReadMonitoring(s.Address),
+                tab == "Обзор" ? Overview(s) : null, tab == "Мониторинг" ? s.ReadStatusWords() : null, fault);
+        }, r =>
         {
             _polling = false;
             if (s == _session) ShowPoll(r);
@@ -207,6 +212,7 @@ public sealed partial class MainForm
         _ctrlState.Text = $"{(r.Status.Running ? "Работа" : "Стоп")}{(r.Status.Fault ? ", АВАРИЯ" : "")}: скорость {r.Readings[0].Display}";
         Fill(_monitor, r.Readings.Select(m => new object[] { m.Variable.Code, m.Variable.NameRu, $"{m.Value:0.###}", m.Variable.Unit, m.Raw }));
         if (r.Overview != null) Fill(_overview, r.Overview);
+        if (r.Fault != null) ShowFaultLog();
         if (r.Words != null)
             Fill(_words, r.Words.Select(w => new object[] { w.Code, $"0x{w.Raw:X4}",
                 string.Join(", ", StatusWords.Decode(w.Code, w.Raw).Where(b => b.set).Select(b => b.label)) }));

@@ -57,6 +57,8 @@ public sealed partial class MainForm : Form
         Splash.Status("Параметры и обслуживание");
         BuildParamTabs();
         BuildServiceTab();
+        Splash.Status("Справочник и журнал аварий");
+        BuildFaultTabs();
         _header.SetToolEnabled(Icons.Kind.Disconnect, false);
         _header.ToolClicked += OnTool;
         _header.AboutClicked += () => MessageBox.Show(this,

@@ -13,6 +13,8 @@ public sealed class ControlProfile
     /// property and can be changed per drive.
     /// </summary>
     public ushort StatusRegister { get; set; } = 4;
+    /// <summary>Код активной аварии (0 — аварии нет).</summary>
+    public ushort FaultCodeRegister { get; set; } = 5;
     public ushort ControlWordRegister { get; set; } = 1;
 
     // Джог

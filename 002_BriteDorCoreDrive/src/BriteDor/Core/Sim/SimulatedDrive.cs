@@ -152,6 +152,8 @@ public sealed class SimulatedDrive : ISerialTransport
                 words[i] = BuildStatusWord();
             else if (word == _p.IdentityRegister)
                 words[i] = 263;
+            else if (word == _p.FaultCodeRegister)
+                words[i] = FaultInjected ? (ushort)InjectedFaultCode : (ushort)0;
             else
                 // Прочие адреса: записанные или заводские значения параметров.
                 words[i] = _regs.GetValueOrDefault(word);
