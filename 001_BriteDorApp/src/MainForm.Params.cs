@@ -33,6 +33,7 @@ public sealed partial class MainForm
 
     private void BuildParamTabs()
     {
+        Ui.Weights(_params, 8, 30, 10, 8, 9, 7, 14);
         _params.SelectionChanged += (_, _) => ShowParamDoc();
         var right = new Panel { Dock = DockStyle.Fill };
         _paramDoc.Height = 150;

@@ -59,6 +59,8 @@ public sealed partial class MainForm : Form
         BuildServiceTab();
         Splash.Status("Справочник и журнал аварий");
         BuildFaultTabs();
+        Splash.Status("Мастер и проверки");
+        BuildWizardTabs();
         _header.SetToolEnabled(Icons.Kind.Disconnect, false);
         _header.ToolClicked += OnTool;
         _header.AboutClicked += () => MessageBox.Show(this,
@@ -168,7 +170,11 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>Запуск опроса мастера ввода в эксплуатацию (--uishot @survey).</summary>
-    public void ShotStartSurvey() => _tabs.SelectedTab = Page("Мастер ввода в эксплуатацию");
+    public void ShotStartSurvey()
+    {
+        _tabs.SelectedTab = Page("Мастер ввода в эксплуатацию");
+        StartSurvey();
+    }
 
     /// <summary>Первый запуск: выбор режима (модально), выбор сохраняется.</summary>
     public void MaybeShowModePicker()

@@ -33,6 +33,12 @@ internal static class Ui
         return g;
     }
 
+    /// <summary>Относительные ширины колонок таблицы.</summary>
+    public static void Weights(DataGridView g, params float[] weights)
+    {
+        for (int i = 0; i < weights.Length; i++) g.Columns[i].FillWeight = weights[i];
+    }
+
     public static TextBox Memo() => new()
     {
         Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None,
