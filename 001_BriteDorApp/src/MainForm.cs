@@ -61,6 +61,8 @@ public sealed partial class MainForm : Form
         BuildFaultTabs();
         Splash.Status("Мастер и проверки");
         BuildWizardTabs();
+        Splash.Status("Инструменты");
+        BuildToolsTab();
         _header.SetToolEnabled(Icons.Kind.Disconnect, false);
         _header.ToolClicked += OnTool;
         _header.AboutClicked += () => MessageBox.Show(this,

@@ -21,6 +21,14 @@ internal static class Ui
         return row;
     }
 
+    /// <summary>Подпись и поле ввода одной парой (в ряду не разрываются).</summary>
+    public static FlowLayoutPanel Field(string label, Control box)
+    {
+        var pair = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 12, 0) };
+        pair.Controls.AddRange([Label(label), box]);
+        return pair;
+    }
+
     public static DataGridView Grid(params string[] columns)
     {
         var g = new DataGridView

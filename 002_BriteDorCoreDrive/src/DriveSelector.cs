@@ -15,6 +15,13 @@ public sealed record SelectionResult(
 /// </summary>
 public static class DriveSelector
 {
+    /// <summary>Каталог моделей из встроенной таблицы drive_catalog.csv (столбцы — как у <see cref="DriveModel"/>).</summary>
+    public static IReadOnlyList<DriveModel> LoadCatalog() => EmbeddedCsv.Read("drive_catalog.csv")
+        .Where(f => f.Length >= 7)
+        .Select(f => new DriveModel(f[0], f[1], EmbeddedCsv.ParseInvariant(f[2], 0), EmbeddedCsv.ParseInvariant(f[3], 0), f[4],
+            (int)EmbeddedCsv.ParseInvariant(f[5], 150), EmbeddedCsv.ParseInvariant(f[6], 0)))
+        .ToList();
+
     /// <summary>
     /// Picks the smallest catalog drive on the supply family whose rated current covers the motor
     /// and whose overload current covers the starting torque; SelectedModel is null when none fits.
