@@ -124,6 +124,7 @@ public sealed partial class MainForm
 
     private void Disconnect()
     {
+        StopRecording();
         _poll.Stop();
         if (_session == null) return;
         _session.Dispose();
@@ -208,6 +209,7 @@ public sealed partial class MainForm
     private void ShowPoll(PollResult r)
     {
         _readings = r.Readings;
+        RecordPoll(r.Readings);
         SetStatus($"Связь: {_session!.PortName}, адрес {_session.Address} — {string.Join(", ", r.Status.ActiveLabels())}");
         _ctrlState.Text = $"{(r.Status.Running ? "Работа" : "Стоп")}{(r.Status.Fault ? ", АВАРИЯ" : "")}: скорость {r.Readings[0].Display}";
         Fill(_monitor, r.Readings.Select(m => new object[] { m.Variable.Code, m.Variable.NameRu, $"{m.Value:0.###}", m.Variable.Unit, m.Raw }));

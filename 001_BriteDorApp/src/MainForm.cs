@@ -54,6 +54,7 @@ public sealed partial class MainForm : Form
 
         Splash.Status("Вкладки привода");
         BuildDriveTabs();
+        BuildScopeTab();
         Splash.Status("Параметры и обслуживание");
         BuildParamTabs();
         BuildServiceTab();
