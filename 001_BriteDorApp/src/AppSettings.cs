@@ -15,6 +15,11 @@ public sealed class AppSettings
     public bool? SimpleMode { get; set; }
     public bool TourSeen { get; set; }
 
+    /// <summary>AI-ассистент: адрес OpenAI-совместимого сервера (…/v1), модель и ключ.</summary>
+    public string AiUrl { get; set; } = "";
+    public string AiModel { get; set; } = "";
+    public string AiKey { get; set; } = "";
+
     public static AppSettings Load()
     {
         try { return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(PathOf("settings.json"))) ?? new(); }

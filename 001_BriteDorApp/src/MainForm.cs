@@ -64,6 +64,7 @@ public sealed partial class MainForm : Form
         BuildWizardTabs();
         Splash.Status("Инструменты");
         BuildToolsTab();
+        BuildAiTab();
         _header.SetToolEnabled(Icons.Kind.Disconnect, false);
         _header.ToolClicked += OnTool;
         _header.AboutClicked += () => MessageBox.Show(this,
