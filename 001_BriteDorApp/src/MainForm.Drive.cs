@@ -44,6 +44,8 @@ public sealed partial class MainForm
         _port.Items.Add(SimName);
         _port.Items.AddRange(SerialPort.GetPortNames());
         _port.SelectedIndex = 0;
+        _baud.SelectedItem = CommAutoDetect.Factory.BaudRate;      // штатное заводское соединение: 9600, 8N1
+        _format.SelectedItem = CommAutoDetect.Factory.Format;
         _scanBtn = Ui.Button("Автоопределение связи", AutoDetect);
         _cancelBtn = Ui.Button("Отмена", () => _scanCancel = true);
         _cancelBtn.Enabled = false;
