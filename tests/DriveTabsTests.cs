@@ -42,7 +42,8 @@ public class DriveTabsTests
         var log = new FrameLog();
         var found = DriveSession.Scan(_ => bus, 9, true, log);
         Assert.Equal((9600, "8N1", (byte)1), (found!.Candidate.BaudRate, found.Candidate.Format, found.Address));
-        Assert.Contains(log.Snapshot(), f => f.ResponseHex == "(пусто)");
+        long seen = 0;
+        Assert.Contains(log.Since(ref seen), f => f.ResponseHex == "(пусто)");
 
         int probes = 0;
         Assert.Null(DriveSession.Scan(_ => new TapTransport(null, (_, r) => r), 9, true, log,
@@ -102,13 +103,12 @@ public class DriveTabsTests
     {
         var (s, _, log) = Connect();
         s.RunForward();
-        var last = log.Snapshot()[^1];
+        long seen = 0;
+        var last = log.Since(ref seen)[^1];
         Assert.StartsWith("01 06 00 01 08 82", last.RequestHex);
         Assert.Equal(last.RequestHex, last.ResponseHex);
 
-        long seen = 0;
         for (int i = 0; i < FrameLog.Capacity + 5; i++) s.ReadStatus(1);
-        Assert.Equal(FrameLog.Capacity, log.Snapshot().Count);
         Assert.Equal(FrameLog.Capacity, log.Since(ref seen).Count);
         s.Stop();
         Assert.Single(log.Since(ref seen));

@@ -15,8 +15,6 @@ public sealed class DriveSession : IDisposable
 {
     private readonly ISerialTransport _inner;
     private readonly LoggedTransport _transport;
-    private readonly Dictionary<byte, DriveController> _drives = new();
-    private readonly Dictionary<byte, ModbusMaster> _masters = new();
 
     public DriveSession(ISerialTransport transport, byte address, IReadOnlyList<byte> addresses, FrameLog log)
     {
@@ -38,19 +36,9 @@ public sealed class DriveSession : IDisposable
 
     public string PortName => _inner.PortName;
     public ModbusMaster Master => MasterFor(Address);
-    public DriveController Drive => DriveAt(Address);
+    public DriveController Drive => new(Master, Registers, Profile);
 
-    public ModbusMaster MasterFor(byte address)
-    {
-        lock (_masters)
-            return _masters.TryGetValue(address, out var m) ? m : _masters[address] = new ModbusMaster(_transport) { SlaveAddress = address };
-    }
-
-    public DriveController DriveAt(byte address)
-    {
-        lock (_drives)
-            return _drives.TryGetValue(address, out var d) ? d : _drives[address] = new DriveController(MasterFor(address), Registers, Profile);
-    }
+    private ModbusMaster MasterFor(byte address) => new(_transport) { SlaveAddress = address };
 
     /// <summary>Автоопределение связи: каждый кандидат открывается через <paramref name="open"/>, кадры идут в лог.</summary>
     public static CommScanResult? Scan(Func<CommCandidate, ISerialTransport> open, byte primary, bool sweepAll, FrameLog log,
@@ -119,11 +107,6 @@ public sealed class FrameLog
             _total++;
             if (_q.Count > Capacity) _q.Dequeue();
         }
-    }
-
-    public IReadOnlyList<FrameLogEntry> Snapshot()
-    {
-        lock (_q) return _q.ToArray();
     }
 
     /// <summary>Кадры, записанные после <paramref name="seen"/>-го; <paramref name="seen"/> сдвигается на конец.</summary>

@@ -104,7 +104,7 @@ public sealed partial class MainForm
             : _overviewAddrs.Text.Split(',', ' ', ';').Where(t => byte.TryParse(t, out _)).Select(byte.Parse).ToList();
         var session = new DriveSession(transport, (byte)Ui.ValueOf(_addr), addresses, _frames);
         SetStatus($"Подключение: {transport.PortName}, адрес {session.Address}…");
-        RunInBackground(() => session.Connect(AppSettings.PathOf(AutoBackupService.DefaultFolderName)), info =>
+        RunInBackground(() => session.Connect(BackupsDir), info =>
         {
             _session = session;
             _connInfo.Text = string.Join(Environment.NewLine,

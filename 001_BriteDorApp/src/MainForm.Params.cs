@@ -9,6 +9,7 @@ public sealed partial class MainForm
     private readonly ParameterNames _names = ParameterNames.LoadDefault();
     private readonly ParamDocs _docs = ParamDocs.LoadDefault();
     private readonly EnumCatalog _enums = EnumCatalog.LoadDefault();
+    private readonly RegisterMap _regs = RegisterMap.LoadDefault();
 
     private readonly DataGridView _params = Ui.Grid("Код", "Параметр", "Значение", "Ед.", "Сырое", "Доступ", "Смысл");
     private readonly DataGridView _deviations = Ui.Grid("Код", "Параметр", "Заводское", "Текущее");
@@ -189,10 +190,9 @@ public sealed partial class MainForm
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         try { _set = ParamProfile.Load(dlg.FileName); }
         catch (Exception ex) { Ui.Error(this, "Набор не открыт", ex); return; }
-        var regs = RegisterMap.LoadDefault();
         _setInfo.Text = $"{Path.GetFileName(dlg.FileName)}: {FirmwareInfo.Describe(_set.Identity)}, адрес {_set.Slave}, " +
                         $"сохранён {_set.SavedUtc.ToLocalTime():dd.MM.yyyy HH:mm}, уставок {_set.Values.Count}";
-        Fill(_setGrid, _set.Values.Select(kv => regs.ByAddress(kv.Key) is { } p
+        Fill(_setGrid, _set.Values.Select(kv => _regs.ByAddress(kv.Key) is { } p
             ? new object[] { p.Code, _names.Name(p.Code), $"{p.ToDisplay(kv.Value):0.###} {p.Unit}", $"0x{kv.Value:X4}" }
             : new object[] { $"0x{kv.Key:X4}", "", "", $"0x{kv.Value:X4}" }));
     }
@@ -214,8 +214,7 @@ public sealed partial class MainForm
         _projModel.Text = _project.Model;
         _projNotes.Text = _project.Notes;
         _projCreated.Text = _project.Created;
-        var regs = RegisterMap.LoadDefault();
-        Fill(_projGrid, _project.Values.Select(kv => regs.ByCode(kv.Key) is { } p
+        Fill(_projGrid, _project.Values.Select(kv => _regs.ByCode(kv.Key) is { } p
             ? new object[] { kv.Key, _names.Name(kv.Key), $"{p.ToDisplay(unchecked((ushort)kv.Value)):0.###} {p.Unit}", kv.Value }
             : new object[] { kv.Key, "", "", kv.Value }));
     }

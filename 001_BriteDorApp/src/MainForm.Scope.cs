@@ -40,18 +40,19 @@ public sealed partial class MainForm
 
     private void StopRecording()
     {
+        if (!_recordingOn) return;
         _recordingOn = false;
         _poll.Interval = 500;
-        if (_recording == null) return;
-        _scopeCount.Text = $"Записано выборок: {_recording.Y.Count}";
-        _spectrum.SetData($"Спектр: {_recording.Variable.NameRu}", Theme.Orange, Spectrum.Compute(_recording.T, _recording.Y));
+        var rec = _recording!;
+        _scopeCount.Text = $"Записано выборок: {rec.Y.Count}";
+        _spectrum.SetData($"Спектр: {rec.Variable.NameRu}", Theme.Orange, Spectrum.Compute(rec.T, rec.Y));
     }
 
     /// <summary>Выборка очередного опроса (вызывается из ShowPoll).</summary>
     private void RecordPoll(IReadOnlyList<MonitorReading> readings)
     {
-        if (!_recordingOn || _recording == null) return;
-        _recording.Add(readings);
+        if (!_recordingOn) return;
+        _recording!.Add(readings);
         _scopeCount.Text = $"Запись… выборок: {_recording.Y.Count}";
         _trace.Invalidate();
     }

@@ -116,20 +116,21 @@ public sealed partial class MainForm
 
     private void ShowDiff(DriveBackup a, DriveBackup b, string title)
     {
-        var rows = AutoBackupService.Diff(a, b, RegisterMap.LoadDefault(), _names);
+        var rows = AutoBackupService.Diff(a, b, _regs, _names);
         Fill(_diff, rows.Select(r => new object[] { r.Code, r.NameRu, $"{r.ValueA:0.###}", $"{r.ValueB:0.###}" }));
         _serviceReport.Text = $"{title}: различий {rows.Count}.";
     }
 
     private void RunMapDiagnostics()
     {
-        if (_session is not { } s) { ActiveDrive(); return; }
+        if (ActiveDrive() is null) return;
+        var s = _session!;
         _mapCancel = false;
         _mapReport.Text = "ДИАГНОСТИКА КАРТЫ РЕГИСТРОВ — идёт…" + Environment.NewLine;
         RunInBackground(() => MapDiagnostics.Run(s.Master, s.Profile, s.Monitor,
                 r => BeginInvoke(new Action(() => _mapReport.AppendText($"{(r.IsOk ? "[OK]" : "[!!]")} 0x{r.Address:X4} {r.Label}: {r.Detail}{Environment.NewLine}"))),
                 () => _mapCancel),
-            results => _mapReport.Text = MapDiagnostics.FormatReport(results).Replace("\n", Environment.NewLine),
+            results => _mapReport.Lines = MapDiagnostics.FormatReport(results).Replace("\r", "").Split('\n'),
             ex => _mapReport.AppendText("Прервано: " + ex.Message));
     }
 

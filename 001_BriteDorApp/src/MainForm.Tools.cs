@@ -19,7 +19,7 @@ public sealed partial class MainForm
             inner.TabPages.Add(page);
             return page;
         }
-        static NumericUpDown N(decimal value, int decimals = 0, decimal max = 1_000_000) => Ui.Number(-max, max, value, decimals);
+        static NumericUpDown N(decimal value, int decimals = 0) => Ui.Number(-1_000_000, 1_000_000, value, decimals);
         double V(NumericUpDown n) => (double)Ui.ValueOf(n);
 
         // ── Торможение и резистор ──

@@ -124,8 +124,7 @@ public sealed partial class MainForm
     private void FinishSurvey()
     {
         var s = _survey!;
-        var regs = _session?.Registers ?? RegisterMap.LoadDefault();
-        var writes = s.Writes(regs);
+        var writes = s.Writes(_regs);
         var text = new List<string>();
         string series = "";
         if (_session is { } session)
@@ -135,7 +134,7 @@ public sealed partial class MainForm
                 series = DriveModelInfo.Series(FirmwareInfo.Decode(session.Drive.ReadIdentity()).Type);
                 var report = BatchWriter.Apply(session.Drive, writes.Select(w => (w.Param.Address, w.Raw)).ToList());
                 text.Add("Запись в привод (адрес " + session.Address + "):");
-                text.Add(ParamOps.Describe(report, regs));
+                text.Add(ParamOps.Describe(report, _regs));
             }
             catch (Exception ex) { text.Add("Запись в привод не удалась: " + ex.Message); }
         }

@@ -8,7 +8,7 @@ public static class Spectrum
 {
     /// <summary>
     /// Спектр отклонения сигнала от его среднего: амплитуды от 0 Гц до частоты Найквиста с шагом
-    /// 1/(N·dt), где dt — средний шаг записи. Меньше двух выборок или неубывающего времени нет — пусто.
+    /// 1/(N·dt), где dt — средний шаг записи. Меньше двух выборок или время не растёт — пусто.
     /// </summary>
     public static SpectrumPoint[] Compute(IReadOnlyList<double> t, IReadOnlyList<double> y)
     {
