@@ -68,8 +68,13 @@ public class ParamTabsTests
 
         var set = ParamProfile.Load(path);
         Assert.Equal((263, (byte)1), (set.Identity, set.Slave));
-        Assert.True(ParamOps.Apply(d, set.Values).Success);
+        // Слово управления (только чтение по карте) и неизвестный адрес в наборе не пишутся.
+        set.Values[1] = 1;
+        set.Values[0x7F7F] = 5;
+        var report = ParamOps.Apply(d, set.Values);
+        Assert.True(report.Success);
         Assert.Equal(100, d.ReadParameterRaw(P(d, "22.00").Address));
+        Assert.DoesNotContain(report.Results, w => w.Address is 1 or 0x7F7F);
     }
 
     [Fact]

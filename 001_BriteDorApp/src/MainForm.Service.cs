@@ -47,7 +47,7 @@ public sealed partial class MainForm
         warning.MaximumSize = new Size(1200, 0);
         warning.ForeColor = Color.OrangeRed;
         _steps.SelectionChanged += (_, _) => ShowStepHint();
-        _stepHint.Height = 60;
+        _stepHint.Height = 90;
         var states = DiagNames.Keys.Select(s => (Control)Ui.Button(DiagNames[s], () => SetStep(s))).ToArray();
         Ui.Stack(power, Ui.Row(warning),
             Ui.Row([Ui.Label("Отметить выбранный шаг:"), .. states]),
@@ -152,7 +152,8 @@ public sealed partial class MainForm
     private void ShowStepHint()
     {
         int i = _steps.CurrentRow?.Index ?? -1;
-        if (i >= 0 && i < PowerDiagnostics.Steps.Count)
-            _stepHint.Text = $"{PowerDiagnostics.Steps[i].Title}: при отказе — {PowerDiagnostics.Steps[i].OnFail}";
+        if (i < 0 || i >= PowerDiagnostics.Steps.Count) return;
+        var s = PowerDiagnostics.Steps[i];
+        _stepHint.Lines = [$"{s.Section}: {s.Title}", "Как измерять: " + s.Method, "Норма: " + s.Expect, "При отказе: " + s.OnFail];
     }
 }

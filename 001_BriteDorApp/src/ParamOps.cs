@@ -34,8 +34,9 @@ internal static class ParamOps
         return Describe(BatchWriter.Apply(d, [(p.Address, raw)]), d.Registers);
     }
 
+    /// <summary>Пакетная запись; как и восстановление бэкапа, пишет только адреса, записываемые по карте.</summary>
     public static BatchWriteReport Apply(DriveController d, IEnumerable<KeyValuePair<ushort, ushort>> values) =>
-        BatchWriter.Apply(d, values.Select(kv => (kv.Key, kv.Value)).ToList());
+        BatchWriter.Apply(d, values.Where(kv => d.Registers.ByAddress(kv.Key) is { Writable: true }).Select(kv => (kv.Key, kv.Value)).ToList());
 
     /// <summary>Отчёт пакетной записи: итог и строка на каждый адрес.</summary>
     public static string Describe(BatchWriteReport r, RegisterMap regs)
