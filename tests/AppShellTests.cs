@@ -54,8 +54,15 @@ public class AppShellTests
     {
         UseTempDataDir();
         using var form = new MainForm();
+        form.Show();
         var search = form.Controls.OfType<HeaderPanel>().Single().Search;
         Assert.Equal(MainForm.TabTitles, form.VisibleTabs);
+        // Буква, скрывшая текущую вкладку, не уводит фокус из поля поиска.
+        search.Focus();
+        search.Text = "AI";
+        Assert.Equal(["AI-ассистент"], form.VisibleTabs);
+        Assert.True(search.Focused);
+        search.Text = "";
 
         form.ShotSetMode(true);
         Assert.Equal(MainForm.SimpleTabs, form.VisibleTabs);
@@ -66,6 +73,14 @@ public class AppShellTests
         Assert.Equal(["Коды аварий", "Журнал аварий"], form.VisibleTabs);
         search.Text = "";
         Assert.Equal(16, form.VisibleTabs.Count);
+    }
+
+    [Fact]
+    public void SplashIsGoneWhenCloseReturns()
+    {
+        Splash.Show(Program.AppVersion);
+        Splash.Close();
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is SplashForm);
     }
 
     [Fact]

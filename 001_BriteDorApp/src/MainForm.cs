@@ -147,8 +147,11 @@ public sealed partial class MainForm : Form
         VisibleTabs = TabTitles.Where(t => (!_simple || SimpleTabs.Contains(t))
             && (q.Length == 0 || t.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
         _strip.SetVisible(VisibleTabs);
-        if (VisibleTabs.Count > 0 && !VisibleTabs.Contains(_tabs.SelectedTab?.Text ?? ""))
-            _tabs.SelectedTab = Page(VisibleTabs[0]);
+        if (VisibleTabs.Count == 0 || VisibleTabs.Contains(_tabs.SelectedTab?.Text ?? "")) return;
+        // Под Mono смена вкладки уводит фокус из поля поиска: запрос набирается дальше в нём же.
+        bool typing = _header.Search.Focused;
+        _tabs.SelectedTab = Page(VisibleTabs[0]);
+        if (typing) _header.Search.Focus();
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ internal static class Splash
     /// form has appeared.
     /// </summary>
     private static SplashForm? _form;
+    private static Thread? _thread;
     private static readonly ManualResetEventSlim _shown = new(false);
     private static readonly System.Diagnostics.Stopwatch _sw = new();
 
@@ -21,7 +22,7 @@ internal static class Splash
         _sw.Start();
         try
         {
-            var thread = new Thread(() =>
+            var thread = _thread = new Thread(() =>
             {
                 try
                 {
@@ -60,7 +61,7 @@ internal static class Splash
         if (remaining > 0) Thread.Sleep(remaining);
     }
 
-    /// <summary>Плавно закрывает заставку (через её собственный поток).</summary>
+    /// <summary>Плавно закрывает заставку (через её собственный поток) и ждёт конца её потока.</summary>
     public static void Close()
     {
         // Waits at most 1.5 s for the splash to appear; if it never does, the call returns and the
@@ -71,6 +72,9 @@ internal static class Splash
         if (form is null || form.IsDisposed) return;
         // Fading runs on the splash thread because the form and its timers belong to it.
         try { form.BeginInvoke(new Action(form.FadeOutAndClose)); } catch { /* окно уже закрыто */ }
+        // Returns only once the splash's message loop has ended: a modal dialog opened right after
+        // would otherwise keep it on screen, and under Mono its second loop can freeze the window.
+        _thread?.Join();
     }
 }
 
