@@ -71,6 +71,6 @@ internal static class ParamOps
 
     /// <summary>Значения проекта по кодам → адреса карты; неизвестные коды пропускаются.</summary>
     public static IEnumerable<KeyValuePair<ushort, ushort>> ProjectTargets(DriveProject p, RegisterMap regs) =>
-        p.Values.Select(kv => (Param: regs.ByCode(kv.Key), kv.Value)).Where(x => x.Param is { Writable: true })
+        p.Values.Select(kv => (Param: regs.ByCode(kv.Key), kv.Value)).Where(x => x.Param != null)
             .Select(x => new KeyValuePair<ushort, ushort>(x.Param!.Address, unchecked((ushort)x.Value)));
 }
