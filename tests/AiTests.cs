@@ -54,6 +54,8 @@ public class AiTests
         var (pieces, suggestions) = Ask(allowStream: false);
         Assert.Single(pieces);
         AssertBothSuggestions(suggestions);
+        // Скобки в прозе перед массивом не прячут предложения.
+        AssertBothSuggestions(AiSuggestion.Parse("Время разгона [с] и торможения:\n[{\"code\":\"22.00\",\"value\":15},{\"code\":\"22.01\",\"value\":\"20\"}]"));
     }
 
     [Fact]

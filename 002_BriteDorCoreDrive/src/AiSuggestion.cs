@@ -45,9 +45,9 @@ public static class AiSuggestion
     private static List<ParamSuggestion> ParseLoose(string text)
     {
         var list = new List<ParamSuggestion>();
-        // A truncated reply has no closing ']', so ExtractArray returns empty and the regex scans
-        // the whole text instead.
-        var json = ExtractArray(text); var src = json.Length > 0 ? json : text;
+        // A truncated reply has no closing ']', and the first balanced pair may be prose such as
+        // "[с]"; in both cases the regex scans the whole text instead.
+        var json = ExtractArray(text); var src = json.Contains("\"code\"") ? json : text;
         // Code must come directly before value. The value is a quoted string or a plain number.
         // Reason is optional and is taken only if no '{' lies between, so it cannot be borrowed
         // from the next object. Quoted parts cannot hold escaped quotes.
