@@ -103,6 +103,13 @@ public class CoreDriveTests
         Assert.Equal(WriteStatus.Error, report.Results[^1].Status);
         Assert.Equal(WriteStatus.RolledBack, report.Results[0].Status);
         Assert.Equal(3, d.ReadParameterRaw(CmdSource));
+
+        // Линия пропадает на 22.01 насовсем: откат не прошёл, записанное так и значится записанным.
+        var dead = false;
+        var cut = Drive(new TapTransport(bus, (q, r) => (dead |= q[1] == 0x06 && q[2] == 22 && q[3] == 1) ? [] : r), 1);
+        var lost = BackupService.Restore(cut, backup);
+        Assert.False(lost.RolledBack);
+        Assert.Equal(WriteStatus.Written, lost.Results[0].Status);
     }
 
     [Fact]

@@ -61,8 +61,8 @@ public static class BatchWriter
             if (rollbackOnError) { stopped = true; break; }
         }
 
-        // Only a stopped run rolls back, and Rollback always returns true, so RolledBack means an
-        // attempt was made, not that every restore succeeded.
+        // Only a stopped run rolls back; RolledBack is false when a written value could not be
+        // restored, since the drive then keeps it.
         var rolledBack = stopped && Rollback(io, results, originals);
         return new BatchWriteReport { Results = results, RolledBack = rolledBack };
     }
@@ -72,14 +72,15 @@ public static class BatchWriter
     {
         // Originals include the failing address too, so it is also rewritten to its old value;
         // dictionary order, not write order, is used.
+        var notRestored = new HashSet<ushort>();
         foreach (var (addr, raw) in originals)
         {
             try { io.WriteParameterRaw(addr, raw); }
-            catch { /* откат best-effort */ }
+            catch { notRestored.Add(addr); }   // откат best-effort: адрес остаётся с новым значением
         }
         for (var i = 0; i < results.Count; i++)
-            if (results[i].Status == WriteStatus.Written)
+            if (results[i].Status == WriteStatus.Written && !notRestored.Contains(results[i].Address))
                 results[i] = results[i] with { Status = WriteStatus.RolledBack };
-        return true;
+        return results.All(r => r.Status != WriteStatus.Written);
     }
 }
