@@ -60,7 +60,10 @@ public static partial class MapDiagnostics
         {
             var addr = (ushort)(blockBase + i);
             var name = NameForOffset(monitor, i);
-            Do($"01.{i:D2} {name}".TrimEnd(), addr, 1);
+            // Код — по переменной, в которую попадает слово: у 01.14–01.18 по два слова, и смещение не равно номеру.
+            var v = monitor.Variables.LastOrDefault(x => x.WordOffset <= i);
+            var code = v?.Code ?? $"01.{i:D2}";
+            Do($"{code} {(v?.WordOffset < i ? "(мл. слово)" : name)}".TrimEnd(), addr, 1);
         }
         Do("", 0x0115, 1);
         Do("", 0x0118, 1);
