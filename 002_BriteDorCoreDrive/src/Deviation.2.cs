@@ -1,3 +1,4 @@
+using BriteDor.Core.Modbus;
 using BriteDor.Core.Registers;
 
 namespace BriteDor.Core.Drive;
@@ -17,9 +18,9 @@ public static class DeviationReport
             // can differ from factory.
             if (!p.Writable) continue;
             ushort f, c;
-            // A parameter whose factory or current value cannot be read is skipped rather than
-            // failing the whole report.
-            try { f = factory(p.Address); c = current(p.Address); } catch { continue; }
+            // A parameter whose factory or current value the drive rejects (Modbus exception) is
+            // skipped; a timeout or broken reply fails the whole report instead of hiding deviations.
+            try { f = factory(p.Address); c = current(p.Address); } catch (ModbusException) { continue; }
             if (f != c) list.Add(new Deviation(p, f, c));
         }
         return list;
