@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BriteDor.Core.Modbus;
 using BriteDor.Core.Registers;
 
 namespace BriteDor.Core.Drive;
@@ -45,7 +46,7 @@ public sealed class DriveBackup
         foreach (var (addr, raw) in Entries())
         {
             ushort cur;
-            try { cur = readCurrent(addr); } catch { continue; }
+            try { cur = readCurrent(addr); } catch (ModbusException) { continue; }
             if (cur != raw) list.Add((addr, raw));
         }
         return list;
@@ -113,9 +114,9 @@ public static class BackupService
             ushort cur;
             var info = d.Registers.ByAddress(addr);
             if (info is null || !info.Writable) continue;
-            // An address that cannot be read now is left out of the delta and is therefore not
-            // written.
-            try { cur = d.ReadParameterRaw(addr); } catch { continue; }
+            // An address the drive rejects now (Modbus exception) is left out of the delta and is
+            // therefore not written; a lost connection fails the restore.
+            try { cur = d.ReadParameterRaw(addr); } catch (ModbusException) { continue; }
             if (cur != raw) baselineList.Add((addr, raw));
         }
         return BatchWriter.Apply(d, baselineList, rollbackOnError, progress);
