@@ -7,8 +7,8 @@ public sealed class BatchWriteReport
     public bool RolledBack { get; init; }
 
     /// <summary>
-    /// Written counts only verified writes; after a rollback these become RolledBack and count as
-    /// zero.
+    /// Written counts only verified writes; after a rollback the restored ones become RolledBack
+    /// and no longer count.
     /// </summary>
     public int Written => Results.Count(r => r.Status == WriteStatus.Written);
     public int Failed => Results.Count(r => r.Status is WriteStatus.Mismatch or WriteStatus.Error);
