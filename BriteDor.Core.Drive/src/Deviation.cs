@@ -1,6 +1,6 @@
 namespace BriteDor.Core.Drive;
 
-/// <summary>Отклонение текущего значения параметра от заводского (вопрос 13).</summary>
+/// <summary>Отклонение текущего значения параметра от заводского.</summary>
 /// <param name="Param">Параметр.</param>
 /// <param name="FactoryRaw">Заводское значение.</param>
 /// <param name="CurrentRaw">Текущее значение.</param>

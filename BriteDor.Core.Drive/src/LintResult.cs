@@ -1,6 +1,6 @@
 namespace BriteDor.Core.Drive;
 
-/// <summary>Статическая проверка значения установки на валидность (вопрос 11).</summary>
+/// <summary>Статическая проверка значения установки на валидность.</summary>
 public enum LintLevel
 {
     /// <summary>Значение в допустимом диапазоне и непротиворечиво.</summary>

@@ -12,7 +12,7 @@ public sealed class SimulatedDrive : ISerialTransport
     private readonly ControlProfile _p;
     private readonly MonitorMap _map;
     // Рассчитанные заводские значения (индекс → сырое слово): за адреса параметров отдаются
-    // им же, пока их не перезаписали записью регистра (FR.12).
+    // им же, пока их не перезаписали записью регистра.
     private readonly Dictionary<ushort, ushort> _defaults;
     /// <summary>
     /// Fixed seed: the noise sequence repeats from run to run, so recorded telemetry and charts can
@@ -122,7 +122,7 @@ public sealed class SimulatedDrive : ISerialTransport
         // Sub-function 1 falls back to the synthetic value (index·7) mod 120 if the index has no
         // factory value.
         var sub = request[3];
-        // FR.12: 1-я подфункция отдаёт рассчитанное заводское значение параметра по индексу;
+        // 1-я подфункция отдаёт рассчитанное заводское значение параметра по индексу;
         // 2-я — ноль на все индексы, 3-я и прочие — синтетические значения по индексу.
         var index = (ushort)((request[4] << 8) | request[5]);
         var data = sub == 1 && _defaults.TryGetValue(index, out var def)
