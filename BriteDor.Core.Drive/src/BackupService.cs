@@ -108,7 +108,7 @@ public static class BackupService
     public static BatchWriteReport RestoreDelta(DriveController d, DriveBackup golden,
                                                 bool rollbackOnError = true, Action<int, int>? progress = null)
     {
-        var baselineList = new List<(ushort addr, ushort raw)>();
+        var delta = new List<(ushort addr, ushort raw)>();
         foreach (var (addr, raw) in golden.Entries())
         {
             ushort cur;
@@ -117,9 +117,9 @@ public static class BackupService
             // An address the drive rejects now (Modbus exception) is left out of the delta and is
             // therefore not written; a lost connection fails the restore.
             try { cur = d.ReadParameterRaw(addr); } catch (ModbusException) { continue; }
-            if (cur != raw) baselineList.Add((addr, raw));
+            if (cur != raw) delta.Add((addr, raw));
         }
-        return BatchWriter.Apply(d, baselineList, rollbackOnError, progress);
+        return BatchWriter.Apply(d, delta, rollbackOnError, progress);
     }
 
     private static ushort SafeIdentity(DriveController d)

@@ -68,22 +68,21 @@ public static class BrakingCalc
 
         // Кинетическая энергия вращения механизма, которую надо вывести на замедлении.
         // Ek = J·(w1² − w2²)/2
-        double energyKj = 0.5 * inertia * (w1 * w1 - w2 * w2);
+        double energyJ = 0.5 * inertia * (w1 * w1 - w2 * w2);
 
         // Средний требуемый момент на валу: M_явное = J·Δw/t; из него вычитается M_нагрузки,
         // если механизм тормозится собственной нагрузкой, и умножается на среднюю скорость.
-        double mTotalNearN1 = inertia * (w1 - w2) / decelTime;
+        double decelTorqueNm = inertia * (w1 - w2) / decelTime;
         // Clamped at zero: when load torque exceeds the decel torque, the power is 0 and the
         // no-resistor branch uses the load-braking message. Example: J = 2, 1500→0 rpm in 5 s
         // gives about 62.8 N·m × 78.5 rad/s ≈ 4.9 kW.
-        double avgPowerW = Math.Max(0.0, (mTotalNearN1 - loadTorqueNm) * (w1 + w2) / 2.0);
-        // Despite its name, energyKj is in joules, because J and w are SI; dividing by watts gives
-        // seconds.
+        double avgPowerW = Math.Max(0.0, (decelTorqueNm - loadTorqueNm) * (w1 + w2) / 2.0);
+        // J and w are SI, so energyJ is in joules; dividing by watts gives seconds.
         double selfW = selfDissipationFrac * motorKw * 1000.0;
 
         // Время торможения, при котором выделяющаяся мощность окажется ровно равна собственному
         // рассеянию ПЧ.
-        double recommendedDecelTime = energyKj / selfW;
+        double recommendedDecelTime = energyJ / selfW;
 
         // Strict comparison: power exactly equal to self dissipation still counts as no resistor
         // needed.
@@ -120,16 +119,16 @@ public static class BrakingCalc
         // Второй вариант ответа — удлинить время; выводится всегда, чтобы варианты можно было сравнить.
         messages.Add(FormattableString.Invariant($"Либо удлините время замедления до {recommendedDecelTime:0.#} с — тогда резистор не нужен."));
         // This advice line is added in both branches, so there are always at least three messages.
-        messages.Add($"При срабатывании аварии перенапряжения: 1) удлинить время замедления, 2) проверить/установить тормозной резистор, 3) проверить порог прерывателя и напряжение сети.");
+        messages.Add("При срабатывании аварии перенапряжения: 1) удлинить время замедления, 2) проверить/установить тормозной резистор, 3) проверить порог прерывателя и напряжение сети.");
 
         return new BrakingResult(
-            energyKj,
+            energyJ,
             avgPowerW,
             recommendedDecelTime,
             needsResistor,
             rResistorOhm,
             recommendedResistorW,
-            (IReadOnlyList<string>)messages);
+            messages);
     }
 
     /// <summary>

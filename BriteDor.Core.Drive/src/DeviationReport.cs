@@ -29,12 +29,12 @@ public static class DeviationReport
     public static IReadOnlyList<Deviation> Compute(DriveController d, Action<int,int>? progress = null)
     {
         // The writable list is built up front so its count can serve as the progress total.
-        var writ = d.Registers.All.Where(p => p.Writable).ToList();
+        var writable = d.Registers.All.Where(p => p.Writable).ToList();
         int i = 0;
         // Progress advances only when a current value is read; a failing factory read skips the
         // address without reporting it, so the counter can end below the total.
-        return Diff(writ,
+        return Diff(writable,
             addr => d.ReadDefaultRaw(addr),
-            addr => { progress?.Invoke(++i, writ.Count); return d.ReadParameterRaw(addr); });
+            addr => { progress?.Invoke(++i, writable.Count); return d.ReadParameterRaw(addr); });
     }
 }

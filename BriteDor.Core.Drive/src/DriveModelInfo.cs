@@ -1,12 +1,12 @@
 namespace BriteDor.Core.Drive;
 
 /// <summary>
-/// Typenschlüssel, Familien und Layout-Zuordnung der Antriebsmodelle.
+/// Код типа, семейства и раскладки клемм моделей привода.
 /// </summary>
 public static class DriveModelInfo
 {
     /// <summary>
-    /// Serien-/Modell-Familie aus dem Typenschlüssel; leerer String für <c>0</c> und unbekannte Typen.
+    /// Серия (семейство моделей) по коду типа; пустая строка для <c>0</c> и неизвестных типов.
     /// </summary>
     public static string Series(int driveType) => driveType switch
     {
@@ -27,8 +27,8 @@ public static class DriveModelInfo
     };
 
     /// <summary>
-    /// Referenz-Layout aus dem Präfix des Modell-Strings, typisch
-    /// <c>ES350…</c>, <c>ES580L…</c>, <c>ES850L…</c>, sonst ohne Zuordnung.
+    /// Референс-раскладка по префиксу строки модели, обычно
+    /// <c>ES350…</c>, <c>ES580L…</c>, <c>ES850L…</c>, иначе без раскладки.
     /// </summary>
     public static DriveSeries? LayoutForSeries(string? series)
     {

@@ -97,20 +97,20 @@ public static class EnergyCalc
         // Each sum is a time-weighted mean power fraction, so the yearly kWh below scale linearly
         // with motor power and hours.
         double vfdSum = profile.Sum(p => p.TimeFrac * VfdPowerFrac(p.SpeedFrac));
-        double thrSum = profile.Sum(p => p.TimeFrac * ThrottlePowerFrac(p.SpeedFrac));
+        double throttleSum = profile.Sum(p => p.TimeFrac * ThrottlePowerFrac(p.SpeedFrac));
 
-        double kwVfd = motorKw * hoursPerYear * vfdSum;
-        double kwDrossel = motorKw * hoursPerYear * thrSum;
+        double kwhVfd = motorKw * hoursPerYear * vfdSum;
+        double kwhThrottle = motorKw * hoursPerYear * throttleSum;
         // This can be negative when the profile runs mostly near full speed, because the VFD model
         // divides by efficiency: Constant100 gives 1/0.97 against 1.0.
-        double kwhSaved = kwDrossel - kwVfd;
+        double kwhSaved = kwhThrottle - kwhVfd;
         double moneySaved = kwhSaved * tariff;
 
         // Payback is in months; it is null when nothing is saved, so zero or negative savings
         // never divide. With driveCost 0 it is 0.
         double? payback = moneySaved > 0 ? driveCost / moneySaved * 12 : null;
 
-        return new EnergyResult(kwVfd, kwDrossel, kwhSaved, moneySaved, payback, Co2Tons(kwhSaved, co2PerKwh));
+        return new EnergyResult(kwhVfd, kwhThrottle, kwhSaved, moneySaved, payback, Co2Tons(kwhSaved, co2PerKwh));
     }
 
     /// <summary>

@@ -80,8 +80,8 @@ public static class FactoryDefaults
         {
             // Raw value at full scale before any clamping, used only to test whether the register
             // can hold it.
-            int prodRaw = p.Scale.FromDisplay(val, 0);
-            bool inRange = prodRaw >= short.MinValue && prodRaw <= short.MaxValue;
+            int unclampedRaw = p.Scale.FromDisplay(val, 0);
+            bool inRange = unclampedRaw >= short.MinValue && unclampedRaw <= short.MaxValue;
             ushort raw = p.FromDisplay(val);
             if (inRange)
             {

@@ -18,7 +18,7 @@ public sealed class FaultAdvice
     }
 
     public bool Has(int code) => _map.ContainsKey(code);
-    public System.Collections.Generic.IEnumerable<int> Codes => _map.Keys;
+    public IEnumerable<int> Codes => _map.Keys;
 
     /// <returns>null -> no advice for this code.</returns>
     public (string Action, string EngineerAsks)? For(int code)

@@ -1,7 +1,7 @@
 namespace BriteDor.Core.Drive;
 
 /// <summary>
-/// Nortavel FU status words (r6.00-r6.07) — per-word bit labels, taken from the
+/// Nortavel drive status words (r6.00-r6.07) — per-word bit labels, taken from the
 /// NORTAVEL manual &quot;Description of Drive Status Words&quot;. Bits are LSB(0)..MSB(15)
 /// as the drive counts them. Empty label = bit reserved / no aggregation stated in that word.
 /// register 5.xx Control bits are a SEPARATE, different table — not modeled here.

@@ -4,7 +4,7 @@ namespace BriteDor.Core.Drive;
 
 /// <summary>
 /// Derived terminal layout: which I/O the user actually HAS, by model. Pure data
-/// (the UI renders it; nothing here touches hardware or WPF).
+/// (the UI renders it; nothing here touches hardware or WinForms).
 /// </summary>
 public sealed record TerminalLayout(DriveSeries Series, string Title,
     int DiCount, int AiCount, int AoCount, int DoCount, int RelayCount,

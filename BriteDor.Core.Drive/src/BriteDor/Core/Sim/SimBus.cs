@@ -1,3 +1,4 @@
+using BriteDor.Core.Drive;
 using BriteDor.Core.Modbus;
 
 namespace BriteDor.Core.Sim;
@@ -27,14 +28,14 @@ public sealed class SimBus : ISerialTransport
     /// <summary>Три привода: 1 — остановлен, 2 — в работе, 3 — в аварии.</summary>
     public static SimBus CreateDefault()
     {
-        var profile = new BriteDor.Core.Drive.ControlProfile();
-        var map = BriteDor.Core.Drive.MonitorMap.LoadDefault();
+        var profile = new ControlProfile();
+        var map = MonitorMap.LoadDefault();
 
         // Один набор заводских значений на всех: параметры — уставки привода, не адреса,
         // и блок слов одинаковой формы у всех приводов.
-        var kRegs = BriteDor.Core.Drive.RegisterMap.LoadDefault();
-        var factory = BriteDor.Core.Drive.FactoryDefaults.Build(
-            kRegs, BriteDor.Core.Drive.ParamDocs.LoadDefault(), BriteDor.Core.Drive.EnumCatalog.LoadDefault());
+        var registers = RegisterMap.LoadDefault();
+        var factory = FactoryDefaults.Build(
+            registers, ParamDocs.LoadDefault(), EnumCatalog.LoadDefault());
         var shared = new Dictionary<ushort, ushort>();
         // Only values marked RawReliable are seeded; any other parameter address reads as zero
         // until it is written.

@@ -248,7 +248,6 @@ public sealed class SimulatedDrive : ISerialTransport
     private ushort[] BuildMonitorBlock()
     {
         var words = new ushort[_map.BlockWordCount];
-        var speed = _speedRpm;
         // Доля рабочего диапазона скорости (0..1).
         var rangeFrac = Math.Abs(_speedRpm) / _p.MaxRpm;
         // Torque is not zero at standstill: an idle value of about 0.1 N·m with noise.
@@ -259,8 +258,8 @@ public sealed class SimulatedDrive : ISerialTransport
             // Indexes with no case here (15–17, 26, 29 and above 30) are written as 0.
             double eng = v.Index switch
             {
-                0 => speed,                                         // скорость, со знаком
-                1 => speed / _p.MaxRpm * 50,                        // % требуемого вращ. момента
+                0 => _speedRpm,                                     // скорость, со знаком
+                1 => _speedRpm / _p.MaxRpm * 50,                    // % требуемого вращ. момента
                 2 => 540 + Noise(2),                                // напряжение звена, В
                 3 => torqueNm,                                      // тек. вращающий момент, Н·м
                 4 => rangeFrac * 100,                               // загрузка, %
@@ -271,7 +270,7 @@ public sealed class SimulatedDrive : ISerialTransport
                 9 => _tempC + 15,                                   // t обмотки статора, °C
                 10 => torqueNm * 12,                                // нагрузка на вал, %
                 11 => 25 + rangeFrac * 40,                          // мощность потерь, Вт
-                12 => speed / _p.MaxRpm * 50 * 0.03,                // ток выхода, А
+                12 => _speedRpm / _p.MaxRpm * 50 * 0.03,            // ток выхода, А
                 13 => 80 + Noise(1),                                // мощность на выходе
                 14 => _running ? _speedRpm * 10 : 0,                // фактическая частота вращения
                 18 => _running ? _speedRpm * 100 : 0,               // импульсы энкодера, растут с оборотами
@@ -280,7 +279,7 @@ public sealed class SimulatedDrive : ISerialTransport
                 21 => _running ? 380 * rangeFrac : 0,               // выходное U, В
                 22 => rangeFrac * 100 * _dir,                       // % требуемого задания момента, со знаком
                 23 => _tempC + 10,                                  // t IGBT, °C
-                24 => speed,                                        // N сравнения (об/мин)
+                24 => _speedRpm,                                    // N сравнения (об/мин)
                 25 => 5 + Noise(0.5),                               // T внутренний, °C
                 27 => 0.92,                                         // η (коэфф. полезн. действия)
                 28 => torqueNm * 0.38 * _dir,                       // Iq тока, А, со знаком
