@@ -68,7 +68,7 @@ public sealed class CommissionWiringDiagram : Panel
         int x1 = 40, xqf = 176;                       // сеть / автомат QF
         // The box spans x 300–786 and y 64–300. Its bottom edge, at 300, is where all control
         // terminals sit.
-        var nfRect = Rectangle.FromLTRB(300, 64, 786, 300);   // ЧРП (частотный преобразователь)
+        var driveRect = Rectangle.FromLTRB(300, 64, 786, 300);   // ЧРП (частотный преобразователь)
 
         TextRenderer.DrawText(g, "Сеть 3~ 380В", fBody, new Point(22, ys[0] - 24), Theme.Muted);
         for (int i = 0; i < 3; i++)
@@ -77,7 +77,7 @@ public sealed class CommissionWiringDiagram : Panel
             g.DrawLine(_wire, x1, ys[i], xqf, ys[i]);                       // вывод сети → вход QF
             BreakerContact(g, xqf, ys[i]);                                  // контакт QF
             // The QF contact occupies xqf to xqf+26, so the output lead starts at xqf+26.
-            g.DrawLine(_wire, xqf + 26, ys[i], nfRect.Left, ys[i]);         // выход QF → вход ЧРП
+            g.DrawLine(_wire, xqf + 26, ys[i], driveRect.Left, ys[i]);      // выход QF → вход ЧРП
         }
         // x = xqf+13 is the contact centre used by BreakerContact. The dashes run from 92 to 168,
         // just past the outer phases.
@@ -86,24 +86,24 @@ public sealed class CommissionWiringDiagram : Panel
 
         // ЧРП (рамка, входные L1–L3 и выходные U/V/W слева и справа)
         using (var pf = new SolidBrush(Theme.Panel2))
-        using (var ph = HeaderPanel.Round(nfRect, 8))
+        using (var ph = HeaderPanel.Round(driveRect, 8))
             g.FillPath(pf, ph);
         using (var po = new Pen(Theme.Orange, 1.5f))
-        using (var ph = HeaderPanel.Round(nfRect, 8))
+        using (var ph = HeaderPanel.Round(driveRect, 8))
             g.DrawPath(po, ph);
-        TextRenderer.DrawText(g, "ЧРП\n" + _title, fBold, new Rectangle(nfRect.Left, nfRect.Top + 8, nfRect.Width, 40),
+        TextRenderer.DrawText(g, "ЧРП\n" + _title, fBold, new Rectangle(driveRect.Left, driveRect.Top + 8, driveRect.Width, 40),
             Theme.Text, TextFormatFlags.HorizontalCenter);
         for (int i = 0; i < 3; i++)
         {
-            Dot(g, nfRect.Left, ys[i]); TextRenderer.DrawText(g, labels[i], fBody, new Point(nfRect.Left + 6, ys[i] - 7), Theme.Muted);
+            Dot(g, driveRect.Left, ys[i]); TextRenderer.DrawText(g, labels[i], fBody, new Point(driveRect.Left + 6, ys[i] - 7), Theme.Muted);
         }
         var outL = new[] { "U", "V", "W" };
         int mX = 882;                                                       // столбец цепи двигателя
         for (int i = 0; i < 3; i++)
         {
-            Dot(g, nfRect.Right, ys[i]);
-            TextRenderer.DrawText(g, outL[i], fBody, new Point(nfRect.Right - 22, ys[i] - 7), Theme.Muted);
-            g.DrawLine(_wire, nfRect.Right, ys[i], mX - 26, ys[i]);
+            Dot(g, driveRect.Right, ys[i]);
+            TextRenderer.DrawText(g, outL[i], fBody, new Point(driveRect.Right - 22, ys[i] - 7), Theme.Muted);
+            g.DrawLine(_wire, driveRect.Right, ys[i], mX - 26, ys[i]);
             // Each output drops or rises at x = 856 to the middle row, so all three leads meet at
             // the motor.
             g.DrawLine(_wire, mX - 26, ys[i], mX - 26, ys[1]);              // сведение выходов к двигателю
@@ -115,18 +115,18 @@ public sealed class CommissionWiringDiagram : Panel
         {
             // Rows 206 and 246 lie below the last phase row (160) and inside the drive box. The
             // resistor column at 836 stays left of the motor circle, which starts at 854.
-            int ry0 = 206, ry1 = 246, rjx = nfRect.Right + 50;
-            Dot(g, nfRect.Right, ry0); Dot(g, nfRect.Right, ry1);
-            TextRenderer.DrawText(g, "P+", fBody, new Point(nfRect.Right - 22, ry0 - 7), Theme.Muted);
-            TextRenderer.DrawText(g, "PB", fBody, new Point(nfRect.Right - 22, ry1 - 7), Theme.Muted);
-            g.DrawLine(_wire, nfRect.Right, ry0, rjx, ry0);
-            g.DrawLine(_wire, nfRect.Right, ry1, rjx, ry1);
+            int ry0 = 206, ry1 = 246, rjx = driveRect.Right + 50;
+            Dot(g, driveRect.Right, ry0); Dot(g, driveRect.Right, ry1);
+            TextRenderer.DrawText(g, "P+", fBody, new Point(driveRect.Right - 22, ry0 - 7), Theme.Muted);
+            TextRenderer.DrawText(g, "PB", fBody, new Point(driveRect.Right - 22, ry1 - 7), Theme.Muted);
+            g.DrawLine(_wire, driveRect.Right, ry0, rjx, ry0);
+            g.DrawLine(_wire, driveRect.Right, ry1, rjx, ry1);
             ResistorV(g, rjx, ry0, ry1);
             TextRenderer.DrawText(g, "Тормозной\nрезистор R", fBody, new Point(rjx + 16, (ry0 + ry1) / 2 - 14), Theme.Muted);
         }
 
         // === Цепи управления: клеммы ЧРП ===
-        int bottomY = nfRect.Bottom;   // нижняя грань ЧРП
+        int bottomY = driveRect.Bottom;   // нижняя грань ЧРП
         // With bottomY = 300, the elements attach at 352 and the button bus runs at 404.
         int anchorY = bottomY + 52;                     // уровень подключения элементов управления
         int boxTop = bottomY + 104;                     // общая шина кнопок

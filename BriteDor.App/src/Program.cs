@@ -85,7 +85,7 @@ internal static class Program
             };
             // Each configuration gets its own borderless host placed at -3000,-3000 so it renders
             // off screen. The fixed 980×740 client area keeps the images comparable.
-            foreach (var (name, profile, ctrl, spd, spm, dual) in cfgs)
+            foreach (var (name, title, ctrl, spd, brake, resistor) in cfgs)
             {
                 using var host = new Form
                 {
@@ -95,7 +95,7 @@ internal static class Program
                 };
                 var diag = new CommissionWiringDiagram { Dock = DockStyle.Fill };
                 host.Controls.Add(diag); // РАСКЛАДКА; Add после Show дал бы нулевую высоту/нули y
-                diag.SetConfig(profile, ctrl, spd, spm, dual);
+                diag.SetConfig(title, ctrl, spd, brake, resistor);
                 host.Show();
                 // About 10 × 60 = 600 ms of message pumping before capture.
                 for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(60); }
@@ -150,7 +150,7 @@ public sealed class SpectrumPanel : Panel
     /// </summary>
     private string _title = "";
     private Color _color = FrameColor;
-    private SpectrumPoint[] _pts = System.Array.Empty<SpectrumPoint>();
+    private SpectrumPoint[] _pts = Array.Empty<SpectrumPoint>();
 
     public SpectrumPanel()
     {
@@ -175,16 +175,16 @@ public sealed class SpectrumPanel : Panel
         // Examples: raw 0.37 gives p = 0.1, m = 3.7, step 0.5. Raw 62.5 gives p = 10, m = 6.25,
         // step 100. Zero or negative raw yields 1.
         if (raw <= 0) return 1;
-        double p = System.Math.Pow(10, System.Math.Floor(System.Math.Log10(raw)));
+        double p = Math.Pow(10, Math.Floor(Math.Log10(raw)));
         double m = raw / p;
-        return ((m <= 1 ? 1 : m <= 2 ? 2 : m <= 5 ? 5 : 10) * p);
+        return (m <= 1 ? 1 : m <= 2 ? 2 : m <= 5 ? 5 : 10) * p;
     }
 
     private static string FmtNum(double v)
     {
         // Examples: 1234.5 becomes "1235", 3.14159 becomes "3.14" and 0.01234 becomes "0.012". The
         // decimal separator follows the current culture.
-        double a = System.Math.Abs(v);
+        double a = Math.Abs(v);
         if (a >= 100) return v.ToString("0");
         if (a >= 1) return v.ToString("0.##");
         return v.ToString("0.###");
@@ -232,7 +232,7 @@ public sealed class SpectrumPanel : Panel
         double yMax = yData > 1e-12 ? yData * 1.12 : 1.0;
         float X(double ch) => plot.Left + (float)(ch / fMax * plot.Width);
         // Clamping keeps negative values on the baseline and nothing above the top edge.
-        float Y(double a) => plot.Bottom - (float)(System.Math.Clamp(a / yMax, 0.0, 1.0) * plot.Height);
+        float Y(double a) => plot.Bottom - (float)(Math.Clamp(a / yMax, 0.0, 1.0) * plot.Height);
         double xStep = NiceStep(fMax / 8.0);
         double yStep = NiceStep(yMax / 5.0);
         using (var gridPen = new Pen(GridMinor))
@@ -241,7 +241,7 @@ public sealed class SpectrumPanel : Panel
             // on fMax is still drawn. For example, fMax 500 gives step 100 and lines at 100…500.
             for (double fv = xStep; fv < fMax * 1.0001; fv += xStep)
             {
-                float x = X(System.Math.Min(fv, fMax));
+                float x = X(Math.Min(fv, fMax));
                 g.DrawLine(gridPen, x, plot.Top, x, plot.Bottom);
                 TextRenderer.DrawText(g, FmtNum(fv), Font,
                     new Rectangle((int)x - 30, plot.Bottom + 4, 60, 16), AxisText, TextFormatFlags.HorizontalCenter);
@@ -265,7 +265,7 @@ public sealed class SpectrumPanel : Panel
 
         // Bar width is the plot width per point minus 0.5 px, so bars nearly touch: 400 px over
         // 100 points gives 3.5 px. It is never under 1 px.
-        using (var pen = new Pen(_color, System.Math.Max(1f, (float)plot.Width / _pts.Length - 0.5f)))
+        using (var pen = new Pen(_color, Math.Max(1f, (float)plot.Width / _pts.Length - 0.5f)))
         {
             for (int i = 1; i < _pts.Length; i++)
             {
@@ -294,7 +294,7 @@ public sealed class SpectrumPanel : Panel
             // If the label would cross the right edge, it is placed left of the dot instead.
             if (ax + annSize.Width > plot.Right) ax = (int)px - 8 - annSize.Width;
             // Keeps the label at least 2 px inside the plot top when the peak sits near it.
-            int ay = System.Math.Max(plot.Top + 2, (int)py - annSize.Height - 4);
+            int ay = Math.Max(plot.Top + 2, (int)py - annSize.Height - 4);
             using (var shade = new SolidBrush(Color.FromArgb(232, 18, 18, 22)))
                 g.FillRectangle(shade, ax - 3, ay - 1, annSize.Width + 6, annSize.Height + 2);
             TextRenderer.DrawText(g, ann, Font, new Point(ax, ay), _color);

@@ -169,18 +169,18 @@ public sealed class SplashForm : Form
         using (var gp = new System.Drawing.Drawing2D.GraphicsPath())
         {
             gp.AddEllipse(halo);
-            using var halo_brush = new System.Drawing.Drawing2D.PathGradientBrush(gp)
+            using var haloBrush = new System.Drawing.Drawing2D.PathGradientBrush(gp)
             {
                 CenterColor = Color.FromArgb(38, Orange),
                 SurroundColors = new[] { Color.FromArgb(0, Orange) }
             };
-            g.FillEllipse(halo_brush, halo);
+            g.FillEllipse(haloBrush, halo);
         }
 
         // Медальон — оранжевый скруглённый квадрат с буквой V
         using (var orange = new SolidBrush(Orange))
-        using (var circle = HeaderPanel.Round(center, 14))
-            g.FillPath(orange, circle);
+        using (var medallion = HeaderPanel.Round(center, 14))
+            g.FillPath(orange, medallion);
         // Буква V в медальоне — 30 pt жирным тёмным
         using (var f = new Font(AppFonts.Ui, 30f, FontStyle.Bold))
         {
@@ -302,22 +302,22 @@ public sealed class SplashForm : Form
                                             EndCap = System.Drawing.Drawing2D.LineCap.Round, LineJoin = System.Drawing.Drawing2D.LineJoin.Round };
         // With s = 20: the square is 11.6 px, the core 4 px, and the pins 3.2 px long, set ±3.25
         // px from centre.
-        float cx2 = x + s / 2f;          // центр квадрата
+        float cx = x + s / 2f;           // центр квадрата
         float inner = s * 0.58f;         // край (квадрат)
-        var sq = new RectangleF(cx2 - inner / 2f, cy - inner / 2f, inner, inner);
+        var sq = new RectangleF(cx - inner / 2f, cy - inner / 2f, inner, inner);
         g.DrawRectangle(pen, sq.X, sq.Y, sq.Width, sq.Height);
         float core = s * 0.20f;
-        g.DrawRectangle(pen, cx2 - core / 2f, cy - core / 2f, core, core);
-        float txt = s * 0.16f;            // размер «выводов» (отходящие линии)
+        g.DrawRectangle(pen, cx - core / 2f, cy - core / 2f, core, core);
+        float pin = s * 0.16f;            // размер «выводов» (отходящие линии)
         float off = inner * 0.28f;       // смещение выводов от центра
-        // s2 takes only −1 and +1, giving two pins per side.
-        for (int s2 = -1; s2 <= 1; s2 += 2)
+        // sign takes only −1 and +1, giving two pins per side.
+        for (int sign = -1; sign <= 1; sign += 2)
         {
-            float o = s2 * off;
-            g.DrawLine(pen, cx2 + o, sq.Top, cx2 + o, sq.Top - txt);
-            g.DrawLine(pen, cx2 + o, sq.Bottom, cx2 + o, sq.Bottom + txt);
-            g.DrawLine(pen, sq.Left, cy + o, sq.Left - txt, cy + o);
-            g.DrawLine(pen, sq.Right, cy + o, sq.Right + txt, cy + o);
+            float o = sign * off;
+            g.DrawLine(pen, cx + o, sq.Top, cx + o, sq.Top - pin);
+            g.DrawLine(pen, cx + o, sq.Bottom, cx + o, sq.Bottom + pin);
+            g.DrawLine(pen, sq.Left, cy + o, sq.Left - pin, cy + o);
+            g.DrawLine(pen, sq.Right, cy + o, sq.Right + pin, cy + o);
         }
     }
 }

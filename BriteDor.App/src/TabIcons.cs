@@ -12,31 +12,30 @@ internal static class TabIcons
         // Matching is ordinal and case-sensitive, and the first hit wins, so order matters: a
         // caption with both "Журнал" and "обмен" maps to "logs", never to "commlog". A null
         // caption throws here.
-        var h = text;
-        if (h.Contains("Подключ")) return "connect";
-        if (h.Contains("Инструм")) return "tools";
-        if (h.Contains("Парк")) return "fleet";
-        if (h.Contains("Мастер")) return "wizard";
-        if (h.Contains("Обзор")) return "overview";
-        if (h.Contains("Мониторинг")) return "monitor";
-        if (h.Contains("Осцилло")) return "scope";
-        if (h.Contains("Наблюд")) return "watch";
-        if (h.Contains("Управл")) return "control";
-        if (h.Contains("Проверк")) return "checks";
-        if (h.Contains("Наборы")) return "sets";
-        if (h.Contains("Параметр")) return "params";
-        if (h.Contains("Проект")) return "project";
-        if (h.Contains("Обслуж")) return "service";
-        if (h.Contains("Эксплуат")) return "operation";
-        if (h.Contains("Журнал")) return "logs";
+        if (text.Contains("Подключ")) return "connect";
+        if (text.Contains("Инструм")) return "tools";
+        if (text.Contains("Парк")) return "fleet";
+        if (text.Contains("Мастер")) return "wizard";
+        if (text.Contains("Обзор")) return "overview";
+        if (text.Contains("Мониторинг")) return "monitor";
+        if (text.Contains("Осцилло")) return "scope";
+        if (text.Contains("Наблюд")) return "watch";
+        if (text.Contains("Управл")) return "control";
+        if (text.Contains("Проверк")) return "checks";
+        if (text.Contains("Наборы")) return "sets";
+        if (text.Contains("Параметр")) return "params";
+        if (text.Contains("Проект")) return "project";
+        if (text.Contains("Обслуж")) return "service";
+        if (text.Contains("Эксплуат")) return "operation";
+        if (text.Contains("Журнал")) return "logs";
         // "авар" is lowercase, so it matches inside words such as "Неисправности аварий" but not a
         // caption that starts with a capital.
-        if (h.Contains("Коды") || h.Contains("авар")) return "faults";
-        if (h.Contains("обмен")) return "commlog";
-        if (h.Contains("Протокол")) return "report";
+        if (text.Contains("Коды") || text.Contains("авар")) return "faults";
+        if (text.Contains("обмен")) return "commlog";
+        if (text.Contains("Протокол")) return "report";
         // "AI" is matched as a raw substring, so any caption holding those two capitals, in any
         // word, maps to the assistant icon.
-        if (h.Contains("AI") || h.Contains("ассистент")) return "ai";
+        if (text.Contains("AI") || text.Contains("ассистент")) return "ai";
         return "default";
     }
 
