@@ -56,14 +56,14 @@ public static class CommissionSurvey
     /// whose Code is empty.
     /// </summary>
     private static Step Choice(string id, string q, string note, params Opt[] opts) =>
-        new(id, q, Kind.Choice, opts, "", "", System.Array.Empty<Preset>(), false, note);
+        new(id, q, Kind.Choice, opts, "", "", Array.Empty<Preset>(), false, note);
 
     /// <summary>
     /// Number steps never have options. With no presets given, as for power, current and max speed,
     /// only exact input is offered.
     /// </summary>
     private static Step Number(string id, string q, string code, string unit, bool allowSkip, string note, params Preset[] presets) =>
-        new(id, q, Kind.Number, System.Array.Empty<Opt>(), code, unit, presets, allowSkip, note);
+        new(id, q, Kind.Number, Array.Empty<Opt>(), code, unit, presets, allowSkip, note);
 
     private static Preset P(string label, double v) => new(label, v);
 

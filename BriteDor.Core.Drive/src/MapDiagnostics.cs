@@ -36,7 +36,7 @@ public static partial class MapDiagnostics
     /// </summary>
     public static IReadOnlyList<MapProbeResult> Run(
         ModbusMaster master, ControlProfile profile, MonitorMap monitor,
-        System.Action<MapProbeResult>? onResult = null, System.Func<bool>? isCancelled = null)
+        Action<MapProbeResult>? onResult = null, Func<bool>? isCancelled = null)
     {
         var results = new List<MapProbeResult>();
 
@@ -55,7 +55,7 @@ public static partial class MapDiagnostics
         Do("", 0x0900, 1);
         Do("Слово состояния (Fieldbus status word)", profile.StatusRegister, 1);
         Do($"Блок мониторинга 01.xx одним запросом ({monitor.BlockWordCount} рег.)", blockBase, monitor.BlockWordCount);
-        int first = System.Math.Min(16, monitor.BlockWordCount);
+        int first = Math.Min(16, monitor.BlockWordCount);
         for (int i = 0; i < first; i++)
         {
             var addr = (ushort)(blockBase + i);
@@ -133,7 +133,7 @@ public static partial class MapDiagnostics
     {
         if (v.Length == 0) return "(пусто)";
         if (v.Length == 1) return $"0x{v[0]:X4} = {v[0]} ({Num.Signed16(v[0])} со знаком)";
-        int show = System.Math.Min(v.Length, 8);
+        int show = Math.Min(v.Length, 8);
         var parts = new string[show];
         for (int i = 0; i < show; i++) parts[i] = $"0x{v[i]:X4}";
         string more = v.Length > show ? $" …(+{v.Length - show})" : "";

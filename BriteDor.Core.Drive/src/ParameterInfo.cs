@@ -27,7 +27,7 @@ public sealed class ParameterInfo
     public ushort FromDisplay(double display)
     {
         var v = Scale.FromDisplay(display);
-        v = System.Math.Clamp(v, short.MinValue, short.MaxValue);
+        v = Math.Clamp(v, short.MinValue, short.MaxValue);
         return unchecked((ushort)(short)v);
     }
     public string Format(ushort raw) => $"{ToDisplay(raw):0.###}  (0x{raw:X4})";

@@ -30,7 +30,7 @@ public sealed class ParameterNames
     public IReadOnlyList<(string Code, string En, string Ru)> Search(string query, int max = 8)
     {
         var words = Tokenize(query);
-        if (words.Count == 0) return System.Array.Empty<(string, string, string)>();
+        if (words.Count == 0) return Array.Empty<(string, string, string)>();
         var hits = new List<(int Score, string Code, string En, string Ru)>();
         foreach (var kv in _map)
         {
